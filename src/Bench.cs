@@ -18,25 +18,8 @@ namespace SolreTec.ArmorInscriptions
       // Registers only once. registered is set only after AddPiece succeeds, so a call that threw
       // can be tried again.
       if (registered) return;
-      GameObject template = PrefabManager.Instance.GetPrefab("piece_beehive");
-      if (!template) throw new InvalidOperationException("Building template unavailable");
-      GameObject go = PrefabManager.Instance.CreateClonedPrefab(Prefab, template);
-      // Removes the beehive behaviour, its child visuals and its colliders. The box colliders
-      // below and BenchVisual replace them.
-      foreach (var old in go.GetComponents<Beehive>()) UnityEngine.Object.DestroyImmediate(old);
-      // The loop runs backwards because DestroyImmediate shifts the child indices.
-      for (int i = go.transform.childCount - 1; i >= 0; i--) UnityEngine.Object.DestroyImmediate(go.transform.GetChild(i).gameObject);
-      foreach (var collider in go.GetComponents<Collider>()) UnityEngine.Object.DestroyImmediate(collider);
-      go.transform.localScale = Vector3.one; go.transform.localRotation = Quaternion.identity;
-
+      GameObject go = Clone(Prefab, BenchVisual.Build);
       WearNTear piece = go.GetComponent<WearNTear>();
-      piece.m_new = BenchVisual.Build(go);
-      // Worn and weathered are copies of the new visual, so changes in wear state keep the same
-      // model.
-      piece.m_worn = UnityEngine.Object.Instantiate(piece.m_new, go.transform); piece.m_worn.name = "Worn";
-      piece.m_broken = UnityEngine.Object.Instantiate(piece.m_new, go.transform); piece.m_broken.name = "Weathered";
-      piece.m_new.SetActive(true); piece.m_worn.SetActive(false); piece.m_broken.SetActive(false);
-      piece.m_fragmentRoots = new GameObject[] { piece.m_new };
       piece.m_comOffset = new Vector3(0f, 0.6f, 0f); piece.m_health = 200f; piece.m_noRoofWear = false; piece.m_noSupportWear = false; piece.m_supports = false;
 
       // Collider layout: a tabletop at 1m, four legs, then a back panel.
@@ -63,7 +46,35 @@ namespace SolreTec.ArmorInscriptions
       registered = go;
     }
 
-    private static void Box(GameObject go, Vector3 center, Vector3 size) { var collider = go.AddComponent<BoxCollider>(); collider.center = center; collider.size = size; }
+    /// <summary>
+    /// Clones the beehive into a piece prefab whose new, worn and weathered visuals are the model
+    /// that visual builds.
+    /// </summary>
+    internal static GameObject Clone(string prefab, Func<GameObject, GameObject> visual)
+    {
+      GameObject template = PrefabManager.Instance.GetPrefab("piece_beehive");
+      if (!template) throw new InvalidOperationException("Building template unavailable");
+      GameObject go = PrefabManager.Instance.CreateClonedPrefab(prefab, template);
+      // Removes the beehive behaviour, its child visuals and its colliders. The caller's box
+      // colliders and the visual replace them.
+      foreach (var old in go.GetComponents<Beehive>()) UnityEngine.Object.DestroyImmediate(old);
+      // The loop runs backwards because DestroyImmediate shifts the child indices.
+      for (int i = go.transform.childCount - 1; i >= 0; i--) UnityEngine.Object.DestroyImmediate(go.transform.GetChild(i).gameObject);
+      foreach (var collider in go.GetComponents<Collider>()) UnityEngine.Object.DestroyImmediate(collider);
+      go.transform.localScale = Vector3.one; go.transform.localRotation = Quaternion.identity;
+
+      WearNTear piece = go.GetComponent<WearNTear>();
+      piece.m_new = visual(go);
+      // Worn and weathered are copies of the new visual, so changes in wear state keep the same
+      // model.
+      piece.m_worn = UnityEngine.Object.Instantiate(piece.m_new, go.transform); piece.m_worn.name = "Worn";
+      piece.m_broken = UnityEngine.Object.Instantiate(piece.m_new, go.transform); piece.m_broken.name = "Weathered";
+      piece.m_new.SetActive(true); piece.m_worn.SetActive(false); piece.m_broken.SetActive(false);
+      piece.m_fragmentRoots = new GameObject[] { piece.m_new };
+      return go;
+    }
+
+    internal static void Box(GameObject go, Vector3 center, Vector3 size) { var collider = go.AddComponent<BoxCollider>(); collider.center = center; collider.size = size; }
 
     /// <summary>
     /// this != null catches a destroyed Unity object. Only the local player qualifies, within 4m

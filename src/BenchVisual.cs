@@ -411,7 +411,7 @@ namespace SolreTec.ArmorInscriptions
                 int penetrations=Mathf.Max(1,Mathf.RoundToInt(Vector2.Distance(a,b)/.019f));
                 // Each stitch covers .18 to .65 of its interval, which leaves gaps between
                 // stitches.
-                for (int j=0;j<penetrations;j++) { var s=Vector2.Lerp(a,b,(j+.18f)/penetrations), e=Vector2.Lerp(a,b,(j+.65f)/penetrations);
+                for (int j=0;j<penetrations;j++) { Vector2 s=Vector2.Lerp(a,b,(j+.18f)/penetrations), e=Vector2.Lerp(a,b,(j+.65f)/penetrations);
                     Beam(patch,thread,new Vector3(s.x,s.y,-.005f),new Vector3(e.x,e.y,-.005f),.0035f); }
             }
         }
