@@ -48,7 +48,7 @@ public class JobTests
       Assert.Same(scraps.GetComponentInChildren<MeshFilter>(true).sharedMesh, item.GetComponentInChildren<MeshFilter>(true).sharedMesh);
     }
     Assert.Equal("Leather scraps", scraps.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
-    var table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+    var table = Hammer.m_pieces;
     var bench = table.Single(p => p.name == "OCT_InscriptionBench");
     Assert.Equal(new[] { "20 Wood", "10 LeatherScraps", "5 DeerHide" }, bench.GetComponent<Piece>().m_resources.Select(r => r.m_amount + " " + r.m_resItem.name));
     Assert.Contains(table, p => p.name == "OCT_LeatherRack" && p.GetComponent<Piece>().m_resources.Length > 0);
@@ -219,8 +219,7 @@ public class JobTests
       Assert.Equal(worn ? 0f : 5f, Cost(() => Me.Repair(Me.m_rightItem, bench.GetComponent<Piece>())));
       Assert.Equal(worn ? 0f : 5f, Cost(() => Press("Remove", () => Me.UpdatePlacement(true, .1f))));
       Assert.False(bench);
-      var table = Me.m_rightItem.m_shared.m_buildPieces; table.m_selectedPiece = table.m_pieces.FindIndex(p => p.name == "wood_beam_1");
-      Assert.Equal(worn ? 0f : 5f, Cost(() => Press("Attack", () => Me.UpdatePlacement(true, .1f))));
+      Assert.Equal(worn ? 0f : 5f, Cost(() => Place<WearNTear>("wood_beam_1", Vector3.zero)));
       Wear("Hoe");
       Assert.Equal(worn ? 0f : 5f, Cost(() => Press("Attack", () => Me.UpdatePlacement(true, .1f))));
     }

@@ -34,6 +34,7 @@ static class Play
 {
   public static Player Me => Player.m_localPlayer;
   public static InventoryGui Gui => InventoryGui.instance;
+  public static PieceTable Hammer => ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
 
   public static string Said(Action act)
   {
@@ -73,7 +74,7 @@ static class Play
   public static T Place<T>(string prefab, Vector3 at) where T : Component
   {
     Me.transform.position = at;
-    var table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+    var table = Hammer;
     table.m_selectedPiece = table.m_pieces.FindIndex(p => p.name == prefab);
     foreach (var r in table.m_pieces[table.m_selectedPiece].GetComponent<Piece>().m_resources) Give(r.m_resItem.name, r.m_amount);
     Wear("Hammer");
