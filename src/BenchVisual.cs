@@ -290,18 +290,20 @@ namespace SolreTec.ArmorInscriptions
                 triangles.AddRange(new[] { i, left, up, i, up, right, i + offsetVertex, right + offsetVertex, up + offsetVertex, i + offsetVertex, up + offsetVertex, left + offsetVertex });
             }
             // These strips close the long edges and the ends, joining each front vertex to its
-            // back copy.
+            // back copy. Edge 0 faces the other way, so its a and b swap.
             for (int x = 0; x < across; x++)
             {
                 foreach (int edge in new[] { 0, along })
                 {
                     int a = x * row + edge, b = a + row;
+                    if (edge == 0) { int swap = a; a = b; b = swap; }
                     triangles.AddRange(new[] { a, b, b + offsetVertex, a, b + offsetVertex, a + offsetVertex });
                 }
             }
             for (int y = 0; y < along; y++) foreach (int edge in new[] { 0, across })
             {
                 int a = edge * row + y, b = a + 1;
+                if (edge == 0) { int swap = a; a = b; b = swap; }
                 triangles.AddRange(new[] { a, b + offsetVertex, b, a, a + offsetVertex, b + offsetVertex });
             }
             return LeatherMesh(vertices, uv, triangles);
@@ -322,8 +324,8 @@ namespace SolreTec.ArmorInscriptions
         private static void TailoringLeatherStack(GameObject root, Vector3 pos, float width = .58f)
         {
             var colours = new[]{new Color(.3f,.15f,.075f),new Color(.51f,.31f,.16f),new Color(.68f,.47f,.27f)};
-            // Each bundle is .035 narrower and .075 higher. The profile tops out near .058 + .006
-            // = .064, which leaves about .011 between layers before the wobble.
+            // Each bundle is .035 narrower and .075 higher. The profile runs from .012 - .006 = .006
+            // to .058 + .006 = .064, which leaves about .017 between layers before the wobble.
             for (int i = 0; i < 3; i++) Part(root, "FoldedLeatherBundle", FoldedLeatherMesh(width - i * .035f, i),
                 LeatherSurface(colours[i], i + 41), pos + new Vector3((i - 1) * .017f, i * .075f, 0f), Vector3.one,
                 Quaternion.Euler(0f, (i-1)*5f, 0f));
@@ -570,7 +572,7 @@ namespace SolreTec.ArmorInscriptions
         private static float RestOn(GameObject group, float surface)
         {
             float lower=float.PositiveInfinity,upper=float.NegativeInfinity;
-            foreach (var filter in group.GetComponentsInChildren<MeshFilter>())
+            foreach (var filter in group.GetComponentsInChildren<MeshFilter>(true))
             { var matrix=group.transform.parent.worldToLocalMatrix*filter.transform.localToWorldMatrix;
                 foreach (var p in filter.sharedMesh.vertices) { float y=matrix.MultiplyPoint3x4(p).y; lower=Mathf.Min(lower,y); upper=Mathf.Max(upper,y); } }
             if (float.IsInfinity(lower)) return surface;
@@ -634,7 +636,7 @@ namespace SolreTec.ArmorInscriptions
             var batches = new Dictionary<Material, List<CombineInstance>>();
             // The filters are collected before the merged children are added, so the removal at
             // the end touches only the originals.
-            var filters = root.GetComponentsInChildren<MeshFilter>();
+            var filters = root.GetComponentsInChildren<MeshFilter>(true);
             foreach (var filter in filters) {
                 var renderer = filter.GetComponent<MeshRenderer>();
                 if (!renderer) continue;

@@ -11,7 +11,7 @@ namespace SolreTec.ArmorInscriptions
   public sealed class TailoringExtensions : MonoBehaviour
   {
     private static GameObject rack, stitching;
-    private bool tools;
+    [SerializeField] private bool tools;
 
     internal static void Register()
     {

@@ -46,7 +46,8 @@ namespace UnityEngine
     /// <summary>
     /// Copies a GameObject tree, or any other object, with its fields. Fields that point into the
     /// copied tree are pointed at the copies; arrays, lists and [Serializable] classes are copied;
-    /// other objects are shared. A copy that is active in the hierarchy gets Awake.
+    /// other objects are shared. A script's fields that are neither public nor [SerializeField]
+    /// are not copied, as in the engine. A copy that is active in the hierarchy gets Awake.
     /// </summary>
     static T Copy<T>(T original, Transform parent, Vector3? position, Quaternion rotation) where T : Object
     {
@@ -71,11 +72,23 @@ namespace UnityEngine
       foreach (var c in source.components)
       {
         var k = (Component)Clone.Invoke(c, null); k.gameObject = copy; k.awake = false; map[c] = k; copy.components.Add(k);
+        if (k is MonoBehaviour) Unserialized(k);
         if (k is Transform t) { t.children = new List<Transform>(); t.parentTransform = parent; copy.transform = t; }
       }
       if (parent) parent.children.Add(copy.transform);
       foreach (var child in source.transform.children) Tree(child.gameObject, copy.transform, map);
       return copy;
+    }
+
+    /// <summary>
+    /// Gives the copy's unserialized fields the values that its constructor gives them.
+    /// </summary>
+    static void Unserialized(Component copy)
+    {
+      var fresh = Activator.CreateInstance(copy.GetType(), true);
+      for (var type = copy.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
+        foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+          if (!field.IsDefined(typeof(SerializeField), false)) field.SetValue(copy, field.GetValue(fresh));
     }
 
     static void Fix(object target, Dictionary<object, object> map, Type stop)
@@ -174,13 +187,13 @@ namespace UnityEngine
     public T GetComponentInChildren<T>(bool includeInactive = false) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
 
     /// <summary>
-    /// Walks this object and its children; without includeInactive, objects set inactive are
-    /// skipped with their children.
+    /// Walks this object, always, and its children; without includeInactive, children that are
+    /// not active in the hierarchy are skipped with theirs.
     /// </summary>
     public T[] GetComponentsInChildren<T>(bool includeInactive = false)
     {
-      if (!includeInactive && !active) return new T[0];
-      return components.OfType<T>().Concat(transform.children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
+      var children = transform.children.Where(c => includeInactive || c.gameObject.activeInHierarchy);
+      return components.OfType<T>().Concat(children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
     }
   }
 
@@ -194,6 +207,7 @@ namespace UnityEngine
     public T GetComponentInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentInChildren<T>(includeInactive); }
   }
 
+  public sealed class SerializeField : Attribute { }
   public class Behaviour : Component { public bool enabled = true; }
   public class MonoBehaviour : Behaviour { }
   public class ScriptableObject : Object { public static T CreateInstance<T>() where T : ScriptableObject, new() { return new T(); } }

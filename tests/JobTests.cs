@@ -56,6 +56,11 @@ public class JobTests
     var wear = bench.GetComponent<WearNTear>();
     foreach (var visual in new[] { wear.m_new, wear.m_worn, wear.m_broken })
       Assert.All(visual.GetComponentsInChildren<MeshFilter>(true), f => Assert.True(f.name == "Combined" && f.sharedMesh.vertices.Length > 0));
+    // The first thread roll, the unit box scaled to .2, is lowered from 1.16 onto the tabletop at 1.052.
+    Assert.Equal(1.152f, wear.m_new.transform.Find("ThreadBundleA").localPosition.y, 3);
+    // The Leather Rack's leather strips are closed and face out: no triangle edge runs twice the same way.
+    foreach (var t in table.Single(p => p.name == "OCT_LeatherRack").GetComponent<WearNTear>().m_new.GetComponentsInChildren<MeshFilter>(true).Select(f => f.sharedMesh.triangles))
+      Assert.Equal(t.Length, Enumerable.Range(0, t.Length).Select(i => (t[i], t[i - i % 3 + (i + 1) % 3])).Distinct().Count());
     int items = ObjectDB.instance.m_items.Count, pieces = table.Count;
     Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
     Assert.Equal(items, ObjectDB.instance.m_items.Count);
