@@ -32,7 +32,7 @@ namespace SolreTec.ArmorInscriptions
     /// </summary>
     internal static int Tier(ItemDrop.ItemData item) { return item == null || !item.m_dropPrefab ? 0 : ArmorTiers.Cost(item.m_dropPrefab.name); }
     internal static int Required(ItemDrop.ItemData item, string kind) { return Rules.PatchCost(kind, Tier(item)); }
-    private static Bench Current(Player p) { var station = p == null ? null : p.GetCurrentCraftingStation(); return station == null ? null : (Bench)station.GetComponent<Bench>(); }
+    private static Bench Current(Player p) { var station = p == null ? null : p.GetCurrentCraftingStation(); return station == null ? null : station.GetComponent<Bench>(); }
     private static bool Here() { return Current(Player.m_localPlayer) != null; }
     private static Entry Find(Recipe recipe) { Entry entry; return recipe != null && Entries.TryGetValue(recipe, out entry) ? entry : null; }
     private static Recipe RecipeOf(object pair) { return (Recipe)pair.GetType().GetProperty("Recipe").GetValue(pair, null); }
@@ -167,10 +167,9 @@ namespace SolreTec.ArmorInscriptions
           Entry entry = Entries.Values.FirstOrDefault(x => x.Armor == armor && x.Kind == kind);
           if (entry == null)
           {
-            // Names stay unique until Close clears the dictionary.
-            int index = Entries.Count;
             Recipe r = ScriptableObject.CreateInstance<Recipe>();
-            r.name = "OCT_InscriptionRecipe_" + index; r.m_item = armor.m_dropPrefab.GetComponent<ItemDrop>(); r.m_amount = 1; r.m_enabled = true;
+            // Names stay unique until Close clears the dictionary.
+            r.name = "OCT_InscriptionRecipe_" + Entries.Count; r.m_item = armor.m_dropPrefab.GetComponent<ItemDrop>(); r.m_amount = 1; r.m_enabled = true;
             r.m_minStationLevel = 1; r.m_qualityResultAmountMultiplier = 0;
             entry = new Entry { Recipe = r, Armor = armor, Kind = kind };
             Entries.Add(r, entry);
@@ -201,7 +200,7 @@ namespace SolreTec.ArmorInscriptions
       private static void Postfix(InventoryGui __instance)
       {
         if (!Here()) return;
-        foreach (var pair in ((System.Collections.IEnumerable)Available.GetValue(__instance)))
+        foreach (var pair in (System.Collections.IEnumerable)Available.GetValue(__instance))
         {
           Entry entry = Find(RecipeOf(pair)); if (entry == null) continue;
           GameObject element = (GameObject)pair.GetType().GetProperty("InterfaceElement").GetValue(pair, null);

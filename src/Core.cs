@@ -17,12 +17,12 @@ namespace SolreTec.ArmorInscriptions{
   /// Unnamed ids are capitalised, so "runner" gives "Runner's Inscription". An empty id throws.
   /// </summary>
   internal static string Title(string id){switch(id){case"snorkel":return"Snorkel Inscription";case"tidewalker":return"Tidewalker Inscription";default:return char.ToUpperInvariant(id[0])+id.Substring(1)+"'s Inscription";}}
-  internal static string Benefit(string id){switch(id){case"runner":return"Running costs no stamina.";case"leaper":return"Jumping costs no stamina.";case"snorkel":return"Swimming costs no stamina and prevents exhaustion drowning.";case"tidewalker":return("Swim 25% faster.");case"builder":return"Hammer building, removal and repairs cost no stamina.";default:return"Hoe and cultivator use cost no stamina.";}}
+  internal static string Benefit(string id){switch(id){case"runner":return"Running costs no stamina.";case"leaper":return"Jumping costs no stamina.";case"snorkel":return"Swimming costs no stamina and prevents exhaustion drowning.";case"tidewalker":return"Swim 25% faster.";case"builder":return"Hammer building, removal and repairs cost no stamina.";default:return"Hoe and cultivator use cost no stamina.";}}
   internal static string Slot(string id){return Rules.IsHelmet(id)?"helmet":Rules.IsLegs(id)?"leg armor":"body armor";}
   /// <summary>
   /// Helmet ids need a Helmet, leg ids need Legs, and all others need a Chest item.
   /// </summary>
-  internal static bool Compatible(ItemDrop.ItemData item,string id){return Rules.IsKnown(id)&&item!=null&&item.m_shared!=null&&(int)item.m_shared.m_itemType==(Rules.IsHelmet(id)?(int)ItemDrop.ItemData.ItemType.Helmet:Rules.IsLegs(id)?(int)ItemDrop.ItemData.ItemType.Legs:(int)ItemDrop.ItemData.ItemType.Chest);}
+  internal static bool Compatible(ItemDrop.ItemData item,string id){return Rules.IsKnown(id)&&item!=null&&item.m_shared!=null&&item.m_shared.m_itemType==(Rules.IsHelmet(id)?ItemDrop.ItemData.ItemType.Helmet:Rules.IsLegs(id)?ItemDrop.ItemData.ItemType.Legs:ItemDrop.ItemData.ItemType.Chest);}
   internal static string PatchId(ItemDrop.ItemData item){if(item==null||!item.m_dropPrefab)return null;foreach(var id in Rules.Ids)if(item.m_dropPrefab.name=="OCT_Inscription_"+id)return id;return null;}
 
   /// <summary>
