@@ -133,19 +133,19 @@ namespace SolreTec.ArmorInscriptions
     private static void Badge(Image image, string kind)
     {
       if (!image) return;
-      var old = image.transform.Find("OCT_InscriptionBadge");
-      if (kind == null) { if (old) old.gameObject.SetActive(false); return; }
-      if (!old)
+      var badge = image.transform.Find("OCT_InscriptionBadge");
+      if (kind == null) { if (badge) badge.gameObject.SetActive(false); return; }
+      if (!badge)
       {
         var icon = new GameObject("OCT_InscriptionBadge", typeof(RectTransform), typeof(Image));
         icon.transform.SetParent(image.transform, false);
-        old = icon.transform;
+        badge = icon.transform;
         var rect = icon.GetComponent<RectTransform>();
         // The badge covers the bottom-right 46% of the icon.
         rect.anchorMin = new Vector2(0.54f, 0); rect.anchorMax = new Vector2(1, 0.46f); rect.offsetMin = rect.offsetMax = Vector2.zero;
         icon.GetComponent<Image>().raycastTarget = false; icon.GetComponent<Image>().preserveAspect = true;
       }
-      old.gameObject.SetActive(true); old.GetComponent<Image>().sprite = Plugin.Items[kind].ItemDrop.m_itemData.GetIcon();
+      badge.gameObject.SetActive(true); badge.GetComponent<Image>().sprite = Plugin.Items[kind].ItemDrop.m_itemData.GetIcon();
     }
 
     private static string Name(Entry e) { return Localization.instance.Localize(e.Armor.m_shared.m_name) + " — " + Plugin.Title(e.Kind); }

@@ -148,8 +148,8 @@ namespace SolreTec.ArmorInscriptions
                 var clamp = Child(root, "StitchingClamp");
                 clamp.transform.localPosition = new Vector3(-.18f, .94f, 0f);
                 Part(clamp, "ClampBase", beam, wood, new Vector3(0f, .025f, 0f), new Vector3(.2f, .05f, .32f), Quaternion.Euler(0f,90f,0f));
-                foreach (float z in new[] { -.09f, .09f })
-                    Part(clamp, "BroadJaw", beam, wood, new Vector3(z, .16f, 0f), new Vector3(.055f, .27f, .15f), Quaternion.Euler(0f, 0f, z < 0f ? -7f : 7f));
+                foreach (float x in new[] { -.09f, .09f })
+                    Part(clamp, "BroadJaw", beam, wood, new Vector3(x, .16f, 0f), new Vector3(.055f, .27f, .15f), Quaternion.Euler(0f, 0f, x < 0f ? -7f : 7f));
                 Beam(clamp, metal, new Vector3(-.17f, .14f, 0f), new Vector3(.17f, .14f, 0f), .018f);
                 Part(clamp, "ScrewKnob", Cylinder(), wood, new Vector3(.18f, .14f, 0f), new Vector3(.065f,.035f,.065f), Quaternion.Euler(0f,0f,90f));
                 Part(clamp, "LeatherBeingSewn", RackLeather(1), LeatherSurface(new Color(.48f,.28f,.14f),19), new Vector3(0f,.27f,0f), new Vector3(.36f,.24f,.32f), Quaternion.identity);
@@ -374,16 +374,16 @@ namespace SolreTec.ArmorInscriptions
         /// </summary>
         private static void Shears(GameObject root, Material metal, Vector3 pos)
         {
-            var bird = Child(root,"TailoringShears"); bird.transform.localPosition=pos;
+            var shears = Child(root,"TailoringShears"); shears.transform.localPosition=pos;
             foreach (float side in new[]{-1f,1f})
             {
                 float z=side*.044f;
                 for (int i=0;i<20;i++) { float a0=i*Mathf.PI/10,a1=(i+1)*Mathf.PI/10;
-                    Beam(bird,metal,new Vector3(-.1f+Mathf.Cos(a0)*.048f,0,z+Mathf.Sin(a0)*.030f),new Vector3(-.1f+Mathf.Cos(a1)*.048f,0,z+Mathf.Sin(a1)*.030f),.010f); }
-                Beam(bird,metal,new Vector3(-.06f,0,z),Vector3.zero,.015f);
-                Part(bird,"TaperedBlade",Blade(),metal,new Vector3(0,side*.003f,0),Vector3.one,Quaternion.Euler(0,side*12,0));
+                    Beam(shears,metal,new Vector3(-.1f+Mathf.Cos(a0)*.048f,0,z+Mathf.Sin(a0)*.030f),new Vector3(-.1f+Mathf.Cos(a1)*.048f,0,z+Mathf.Sin(a1)*.030f),.010f); }
+                Beam(shears,metal,new Vector3(-.06f,0,z),Vector3.zero,.015f);
+                Part(shears,"TaperedBlade",Blade(),metal,new Vector3(0,side*.003f,0),Vector3.one,Quaternion.Euler(0,side*12,0));
             }
-            Part(bird,"PivotRivet",Cylinder(),metal,new Vector3(0,.009f,0),new Vector3(.025f,.016f,.025f),Quaternion.identity);
+            Part(shears,"PivotRivet",Cylinder(),metal,new Vector3(0,.009f,0),new Vector3(.025f,.016f,.025f),Quaternion.identity);
         }
         private static Mesh Blade() { var mesh=new Mesh();
             mesh.vertices=new[]{new Vector3(-.018f,.003f,-.018f),new Vector3(-.018f,.003f,.018f),new Vector3(.200f,.003f,0),new Vector3(-.018f,-.003f,-.018f),new Vector3(-.018f,-.003f,.018f),new Vector3(.200f,-.003f,0)};
@@ -520,10 +520,10 @@ namespace SolreTec.ArmorInscriptions
                 // A copy, so the baking, subdivision and bending below never change the prefab's
                 // own mesh.
                 var mesh = UnityEngine.Object.Instantiate(filter.sharedMesh); var vertices = mesh.vertices;
-                var transform = source.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
+                var matrix = source.transform.worldToLocalMatrix * filter.transform.localToWorldMatrix;
                 for (int i = 0; i < vertices.Length; i++)
                 {
-                    vertices[i] = transform.MultiplyPoint3x4(vertices[i]);
+                    vertices[i] = matrix.MultiplyPoint3x4(vertices[i]);
                     if (first) { bounds = new Bounds(vertices[i], Vector3.zero); first = false; }
                     else bounds.Encapsulate(vertices[i]);
                 }
@@ -590,7 +590,7 @@ namespace SolreTec.ArmorInscriptions
                 var v = new List<Vector3>(mesh.vertices); var uv = new List<Vector2>(mesh.uv); var col = new List<Color>(mesh.colors);
                 while (col.Count < v.Count) col.Add(Color.white);
                 while (uv.Count < v.Count) uv.Add(Vector2.zero);
-                var oldSub = new List<int[]>();
+                var newSub = new List<int[]>();
                 for (int sub = 0; sub < mesh.subMeshCount; sub++)
                 {
                     var oldT = mesh.GetTriangles(sub); var newT = new List<int>();
@@ -602,10 +602,10 @@ namespace SolreTec.ArmorInscriptions
                         col.Add(Color.Lerp(col[a], col[b], .5f)); col.Add(Color.Lerp(col[b], col[c], .5f)); col.Add(Color.Lerp(col[c], col[a], .5f));
                         newT.AddRange(new[]{a,ab,ca, ab,b,bc, ca,bc,c, ab,bc,ca});
                     }
-                    oldSub.Add(newT.ToArray());
+                    newSub.Add(newT.ToArray());
                 }
                 mesh.SetVertices(v); mesh.SetUVs(0, uv); mesh.SetColors(col);
-                for (int sub = 0; sub < oldSub.Count; sub++) mesh.SetTriangles(oldSub[sub], sub);
+                for (int sub = 0; sub < newSub.Count; sub++) mesh.SetTriangles(newSub[sub], sub);
             }
         }
 
@@ -618,7 +618,7 @@ namespace SolreTec.ArmorInscriptions
             int count = v.Length;
             if (col.Length != count) col = Enumerable.Repeat(Color.white, count).ToArray();
             mesh.vertices = v.Concat(v).ToArray(); mesh.uv = uv.Concat(uv).ToArray();
-            mesh.normals = n.Concat(n.Select(amount => -amount)).ToArray(); mesh.colors = col.Concat(col).ToArray();
+            mesh.normals = n.Concat(n.Select(normal => -normal)).ToArray(); mesh.colors = col.Concat(col).ToArray();
             for (int sub = 0; sub < mesh.subMeshCount; sub++) {
                 var original = mesh.GetTriangles(sub); var both = new List<int>(original);
                 for (int i = 0; i < original.Length; i += 3) both.AddRange(new[]{original[i] + count, original[i+2] + count, original[i+1] + count});

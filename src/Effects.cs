@@ -10,12 +10,12 @@ namespace SolreTec.ArmorInscriptions{
   /// Hammer maps to builder and Hoe or Cultivator to cultivator. Both inscriptions live on body
   /// armor, so Active reads the chest item.
   /// </summary>
-  static bool toolUse(Character character){var player=character as Player;if(!player||player!=Player.m_localPlayer)return false;var item=(ItemDrop.ItemData)Right.GetValue(player);var id=item!=null&&item.m_dropPrefab?Rules.ToolInscription(item.m_dropPrefab.name):null;return id!=null&&Active(character,id);}
+  static bool ToolUse(Character character){var player=character as Player;if(!player||player!=Player.m_localPlayer)return false;var item=(ItemDrop.ItemData)Right.GetValue(player);var id=item!=null&&item.m_dropPrefab?Rules.ToolInscription(item.m_dropPrefab.name):null;return id!=null&&Active(character,id);}
   /// <summary>
   /// The replacements match HaveStamina and UseStamina plus the character first. An active
   /// inscription reports enough stamina and skips the drain.
   /// </summary>
-  public static bool BuildHave(Character c,float n){return toolUse(c)||c.HaveStamina(n);} public static void BuildUse(Character c,float n){if(!toolUse(c))c.UseStamina(n);}
+  public static bool BuildHave(Character c,float n){return ToolUse(c)||c.HaveStamina(n);} public static void BuildUse(Character c,float n){if(!ToolUse(c))c.UseStamina(n);}
   public static bool RunHave(Character c,float n){return Active(c,"runner")||c.HaveStamina(n);} public static void RunUse(Character c,float n){if(!Active(c,"runner"))c.UseStamina(n);}
   public static bool JumpHave(Character c,float n){return Active(c,"leaper")||c.HaveStamina(n);} public static void JumpUse(Character c,float n){if(!Active(c,"leaper"))c.UseStamina(n);}
   public static bool SwimHave(Character c,float n){return Active(c,"snorkel")||c.HaveStamina(n);} public static void SwimUse(Character c,float n){if(!Active(c,"snorkel"))c.UseStamina(n);} public static void SwimSpeed(Character c,ref float speed){speed*=Rules.SwimMultiplier(Active(c,"tidewalker"));}
